@@ -153,12 +153,14 @@ namespace PauseMenuSave
                         "current game save name not found");
                 _awaitingGame = true;
                 _gameReacted = false;
+                // Read before the game's save, whose postfix sets the slot.
+                string from = _lastWrittenSlot != 0
+                    ? "the slot the game last wrote"
+                    : "the game's selected slot";
                 SaveGameManager.SaveToSlot((int)slot, name);
                 _confirmAt = Time.unscaledTime + 1f;
                 Plugin.Logger.LogInfo($"Auto-saved to slot {slot} ('{name}', "
-                    + (_lastWrittenSlot != 0
-                        ? "the slot the game last wrote"
-                        : "the game's selected slot") + ").");
+                    + from + ").");
             }
             catch (Exception e)
             {

@@ -1,0 +1,142 @@
+// Stand-in for the game, Sons of the Forest: plain state that the host sets,
+// and the game's own save, with only the members that the mod calls.
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using Sons.Gameplay.GameSetup;
+using Sons.Gui;
+using UnityEngine.Localization.Settings;
+
+namespace Sons
+{
+    /// <summary>What the game shows or writes, for the host to print.</summary>
+    public static class Game
+    {
+        public static event Action<string> Shows;
+
+        internal static void Show(string what) => Shows?.Invoke(what);
+    }
+}
+
+namespace TheForest.Utils
+{
+    public enum PlayerViews { World, Inventory, Book, Loading }
+
+    public class PlayerInventory;
+
+    public class Vitals
+    {
+        public bool Alive = true;
+
+        public bool IsAlive() => Alive;
+    }
+
+    public class PlayerStats
+    {
+        public bool Dead;
+        public bool Dying;
+        public bool PlayerIsDowned;
+
+        public bool IsDead() => Dead;
+        public bool IsDying() => Dying;
+    }
+
+    public static class LocalPlayer
+    {
+        /// <summary>Null with no player in a world.</summary>
+        public static PlayerInventory Inventory;
+        public static Vitals Vitals;
+        public static PlayerStats Stats;
+        public static PlayerViews CurrentView;
+
+        public static bool IsInWorld => Inventory != null && CurrentView == PlayerViews.World;
+    }
+}
+
+namespace Sons.Gui
+{
+    public class SaveMenu
+    {
+        public string CurrentGameSaveName;
+
+        public string GetCurrentGameSaveName() => CurrentGameSaveName;
+    }
+
+    public class PauseMenu
+    {
+        public static bool IsActive;
+        public static PauseMenu _instance;
+
+        public SaveMenu _saveMenu = new SaveMenu();
+    }
+
+    public class HudGui
+    {
+        public static HudGui _instance;
+
+        public void DisplayGeneralMessage(string text, float seconds) =>
+            Game.Show($"HUD: {text} ({seconds} s)");
+    }
+}
+
+namespace Sons.Save
+{
+    public enum SaveGameType { SinglePlayer, Multiplayer, MultiplayerClient }
+
+    public static class SaveGameManager
+    {
+        /// <summary>The folder of the numbered slot folders, set by the host.</summary>
+        public static string SavesFolder;
+
+        public static void SaveToSlot(int slot, string name) =>
+            Save(Path.Combine(SavesFolder, slot.ToString()), name, BoltNetwork.isClient);
+
+        /// <summary>
+        /// Writes the save's file into dir, only the player's on a guest, then
+        /// shows the game's own "Game Saved".
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Save(string dir, string name, bool savePlayerOnly)
+        {
+            string what = savePlayerOnly ? "player only" : "world and player";
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "Save.txt"), $"{name}\n{what}\n");
+            Game.Show($"save written: slot folder {Path.GetFileName(dir)}, '{name}', {what}");
+            HudGui._instance?.DisplayGeneralMessage(
+                LocalizationSettings.StringDatabase.GetLocalizedString("ScreenPrompts", "GAME_SAVED"), 3f);
+        }
+    }
+
+    public static class CoopSaveUtils
+    {
+        public static uint GetSaveIdForGuid(SaveGameType type, string guid) =>
+            GameSetupManager.GetSelectedSaveId();
+    }
+}
+
+namespace Sons.Gameplay.GameSetup
+{
+    public static class GameSetupManager
+    {
+        /// <summary>The slot the world was loaded from, 0 for a new game.</summary>
+        public static uint SelectedSaveId;
+
+        public static uint GetSelectedSaveId() => SelectedSaveId;
+
+        public static Sons.Save.SaveGameType GetSaveGameType() =>
+            BoltNetwork.isClient ? Sons.Save.SaveGameType.MultiplayerClient : Sons.Save.SaveGameType.SinglePlayer;
+    }
+}
+
+namespace Sons.Multiplayer
+{
+    public static class CoopLobbyManager
+    {
+        public static string ActiveGuid() => "local";
+    }
+}
+
+public static class BoltNetwork
+{
+    public static bool isClient;
+}

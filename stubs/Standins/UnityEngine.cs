@@ -1,0 +1,179 @@
+// Stand-in for the Unity engine: plain objects and components, a frame loop
+// that the host drives, an immediate-mode GUI whose boxes the host can see,
+// and the localization settings, with only the members that the mod calls.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Il2CppInterop.Runtime.Injection;
+using UnityEngine.Localization;
+using UnityEngine.Localization.Tables;
+
+namespace UnityEngine
+{
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+
+    public class Object
+    {
+        private static int _lastId;
+        private readonly int _id = ++_lastId;
+
+        public HideFlags hideFlags { get; set; }
+
+        public int GetInstanceID() => _id;
+
+        public static void DontDestroyOnLoad(Object target) { }
+    }
+
+    public class GameObject : Object
+    {
+        internal readonly List<Component> Components = new List<Component>();
+
+        public GameObject(string name) => Engine.Objects.Add(this);
+
+        /// <summary>As IL2CPP, refuses a mod class that was not registered.</summary>
+        public T AddComponent<T>() where T : Component
+        {
+            if (typeof(T).Assembly != typeof(Engine).Assembly
+                && !ClassInjector.Registered.Contains(typeof(T)))
+                throw new InvalidOperationException(typeof(T) + " is not registered in IL2CPP");
+            var component = (T)Activator.CreateInstance(typeof(T), IntPtr.Zero);
+            component.gameObject = this;
+            Components.Add(component);
+            return component;
+        }
+
+        public T GetComponent<T>() where T : Component => Components.OfType<T>().FirstOrDefault();
+    }
+
+    public class Component : Object
+    {
+        public GameObject gameObject { get; internal set; }
+
+        public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
+    }
+
+    public class Behaviour : Component
+    {
+        public bool enabled { get; set; } = true;
+    }
+
+    public class MonoBehaviour(IntPtr ptr) : Behaviour;
+
+    /// <summary>The frame loop, driven by the host.</summary>
+    public static class Engine
+    {
+        internal static readonly List<GameObject> Objects = new List<GameObject>();
+
+        /// <summary>
+        /// One frame: the time moves on, then the private Update and OnGUI of
+        /// every enabled component run.
+        /// </summary>
+        public static void Frame(float seconds)
+        {
+            Time.unscaledTime += seconds;
+            GUI.Boxes.Clear();
+            foreach (string method in new[] { "Update", "OnGUI" })
+                foreach (var component in Objects.SelectMany(o => o.Components).ToList())
+                    if (component is Behaviour { enabled: true })
+                        component.GetType().GetMethod(method,
+                            BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(component, null);
+        }
+
+        /// <summary>Forgets every object, as a new start of the game.</summary>
+        public static void Reset() => Objects.Clear();
+    }
+
+    public static class Time
+    {
+        public static float unscaledTime { get; internal set; }
+    }
+
+    public static class Screen
+    {
+        public static int width { get; set; } = 1920;
+    }
+
+    public record struct Vector2(float x, float y);
+
+    public record struct Rect(float x, float y, float width, float height);
+
+    public class GUIContent(string text)
+    {
+        public string text = text;
+    }
+
+    public class GUIStyle
+    {
+        /// <summary>Plain: 8 pixels a character, with a margin.</summary>
+        public Vector2 CalcSize(GUIContent content) =>
+            new Vector2(content.text.Length * 8f + 16f, 24f);
+    }
+
+    public class GUISkin
+    {
+        public GUIStyle box = new GUIStyle();
+    }
+
+    public static class GUI
+    {
+        /// <summary>The boxes drawn in the last frame, text and place.</summary>
+        public static readonly List<(string Text, Rect Place)> Boxes =
+            new List<(string Text, Rect Place)>();
+
+        public static GUISkin skin { get; } = new GUISkin();
+
+        public static void Box(Rect position, GUIContent content) =>
+            Boxes.Add((content.text, position));
+    }
+}
+
+namespace UnityEngine.Localization
+{
+    public record struct LocaleIdentifier(string Code);
+
+    public class Locale
+    {
+        public LocaleIdentifier Identifier;
+    }
+}
+
+namespace UnityEngine.Localization.Tables
+{
+    public struct TableReference
+    {
+        public string TableCollectionName;
+
+        public static implicit operator TableReference(string name) =>
+            new TableReference { TableCollectionName = name };
+    }
+
+    public struct TableEntryReference
+    {
+        public string Key;
+
+        public static implicit operator TableEntryReference(string key) =>
+            new TableEntryReference { Key = key };
+    }
+}
+
+namespace UnityEngine.Localization.Settings
+{
+    public static class LocalizationSettings
+    {
+        public static Locale SelectedLocale { get; set; }
+        public static LocalizedStringDatabase StringDatabase { get; } = new LocalizedStringDatabase();
+    }
+
+    public class LocalizedStringDatabase
+    {
+        /// <summary>The game's strings, by locale code, table and key.</summary>
+        public readonly Dictionary<(string, string, string), string> Strings =
+            new Dictionary<(string, string, string), string>();
+
+        /// <summary>The game's string for the selected locale, empty where it has none.</summary>
+        public string GetLocalizedString(TableReference table, TableEntryReference entry) =>
+            Strings.GetValueOrDefault((LocalizationSettings.SelectedLocale?.Identifier.Code,
+                table.TableCollectionName, entry.Key), "");
+    }
+}
