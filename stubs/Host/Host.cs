@@ -14,9 +14,11 @@ using Sons.Gameplay.GameSetup;
 using Sons.Gui;
 using Sons.Save;
 using TheForest.Utils;
+using TMPro;
 using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
+using UnityEngine.UI;
 
 public static class Host
 {
@@ -90,12 +92,17 @@ public static class Host
                 case "up": LocalPlayer.Stats.PlayerIsDowned = false; break;
                 case "guest": BoltNetwork.isClient = true; break;
                 case "host": BoltNetwork.isClient = false; break;
-                case "pause": PauseMenu.IsActive = true; break;
+                case "pause": PauseMenu._instance.Open(); break;
                 case "resume": PauseMenu.IsActive = false; break;
                 case "save":
                     SaveGameManager.SaveToSlot(int.Parse(w[1]),
                         PauseMenu._instance._saveMenu.GetCurrentGameSaveName());
                     break;
+                case "menu":
+                    Print("menu: " + string.Join(", ", Shown().Select((e, i) =>
+                        $"{i} '{e.GetComponent<TextMeshProUGUI>().text}' ({e.name})")));
+                    break;
+                case "click": Shown()[int.Parse(w[1])].GetComponent<Button>().onClick.Invoke(); break;
                 case "wait": Wait(float.Parse(w[1])); break;
                 case "lang": SetLanguage(w[1]); break;
                 case "set":
@@ -121,6 +128,14 @@ public static class Host
             if (boxes != _boxes && boxes != "") Print(boxes);
             _boxes = boxes;
         }
+    }
+
+    /// <summary>The pause menu bar's shown entries, from the left.</summary>
+    private static List<GameObject> Shown()
+    {
+        var bar = PauseMenu._instance._bar;
+        return Enumerable.Range(0, bar.childCount).Select(i => bar.GetChild(i).gameObject)
+            .Where(e => e.activeSelf).ToList();
     }
 
     private static void Leave()

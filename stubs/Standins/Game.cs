@@ -5,7 +5,10 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using Sons.Gameplay.GameSetup;
 using Sons.Gui;
+using TMPro;
+using UnityEngine;
 using UnityEngine.Localization.Settings;
+using UnityEngine.UI;
 
 namespace Sons
 {
@@ -68,6 +71,25 @@ namespace Sons.Gui
         public static PauseMenu _instance;
 
         public SaveMenu _saveMenu = new SaveMenu();
+        /// <summary>The bar, whose children are its entries from the left.</summary>
+        public Transform _bar = new GameObject("Bar").transform;
+        /// <summary>The bar's entry that opens the save menu.</summary>
+        public GameObject _saveEntry;
+
+        public PauseMenu()
+        {
+            foreach (string label in new[] { "Resume", "Save", "Options", "Quit" })
+            {
+                var entry = new GameObject(label);
+                entry.AddComponent<Button>();
+                entry.AddComponent<TextMeshProUGUI>().text = label;
+                entry.transform.SetParent(_bar);
+                if (label == "Save") _saveEntry = entry;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Open() => IsActive = true;
     }
 
     public class HudGui

@@ -16,20 +16,47 @@ namespace UnityEngine
     public class Object
     {
         private static int _lastId;
-        private readonly int _id = ++_lastId;
+        private int _id = ++_lastId;
 
+        public string name { get; set; }
         public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => _id;
 
         public static void DontDestroyOnLoad(Object target) { }
+
+        /// <summary>A copy of the object and its components, last in the parent's children.</summary>
+        public static GameObject Instantiate(GameObject original, Transform parent)
+        {
+            var copy = new GameObject(original.name + "(Clone)");
+            copy.Components.AddRange(original.Components.Select(c => c.CopyTo(copy)));
+            copy.transform.SetParent(parent);
+            return copy;
+        }
+
+        private protected Object Copy()
+        {
+            var copy = (Object)MemberwiseClone();
+            copy._id = ++_lastId;
+            return copy;
+        }
     }
 
     public class GameObject : Object
     {
         internal readonly List<Component> Components = new List<Component>();
 
-        public GameObject(string name) => Engine.Objects.Add(this);
+        public Transform transform { get; }
+        public bool activeSelf { get; private set; } = true;
+
+        public GameObject(string name)
+        {
+            this.name = name;
+            transform = new Transform { gameObject = this };
+            Engine.Objects.Add(this);
+        }
+
+        public void SetActive(bool value) => activeSelf = value;
 
         /// <summary>As IL2CPP, refuses a mod class that was not registered.</summary>
         public T AddComponent<T>() where T : Component
@@ -51,6 +78,42 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
 
         public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
+
+        /// <summary>A copy of the component for the given object.</summary>
+        internal virtual Component CopyTo(GameObject owner)
+        {
+            var copy = (Component)Copy();
+            copy.gameObject = owner;
+            return copy;
+        }
+    }
+
+    /// <summary>The object's place among its parent's children.</summary>
+    public class Transform : Component
+    {
+        private readonly List<Transform> _children = new List<Transform>();
+
+        public Transform parent { get; private set; }
+        public int childCount => _children.Count;
+
+        public Transform GetChild(int index) => _children[index];
+
+        public Transform Find(string name) => _children.FirstOrDefault(c => c.gameObject.name == name);
+
+        public void SetParent(Transform value)
+        {
+            parent?._children.Remove(this);
+            parent = value;
+            value._children.Add(this);
+        }
+
+        public int GetSiblingIndex() => parent._children.IndexOf(this);
+
+        public void SetSiblingIndex(int index)
+        {
+            parent._children.Remove(this);
+            parent._children.Insert(index, this);
+        }
     }
 
     public class Behaviour : Component
@@ -125,6 +188,46 @@ namespace UnityEngine
 
         public static void Box(Rect position, GUIContent content) =>
             Boxes.Add((content.text, position));
+    }
+}
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+
+    public class UnityEvent
+    {
+        private readonly List<UnityAction> _listeners = new List<UnityAction>();
+
+        public void AddListener(UnityAction call) => _listeners.Add(call);
+
+        public void Invoke() => _listeners.ForEach(l => l());
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public class Button(IntPtr ptr) : Behaviour
+    {
+        public class ButtonClickedEvent : Events.UnityEvent;
+
+        public ButtonClickedEvent onClick { get; private set; } = new ButtonClickedEvent();
+
+        /// <summary>As Unity, the listeners added while the game runs are not copied.</summary>
+        internal override Component CopyTo(GameObject owner)
+        {
+            var copy = (Button)base.CopyTo(owner);
+            copy.onClick = new ButtonClickedEvent();
+            return copy;
+        }
+    }
+}
+
+namespace TMPro
+{
+    public class TextMeshProUGUI(IntPtr ptr) : UnityEngine.Behaviour
+    {
+        public string text { get; set; }
     }
 }
 

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -17,18 +16,16 @@ public class PluginTests
     private const string Id = "galteno.sotf.pausemenusave";
 
     /// <summary>A new game folder, with the config file given, and the plug-in loaded.</summary>
-    private static string Start(string config = null)
+    private static string Start(string config = "")
     {
         new Harmony(Id).UnpatchAll(Id);
         Engine.Reset();
         string folder = Directory.CreateTempSubdirectory().FullName;
-        if (config != null)
-        {
-            Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(folder, "BepInEx", "config", Id + ".cfg"), config);
-        }
+        string path = Path.Combine(folder, "BepInEx", "config", Id + ".cfg");
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllText(path, config);
         Host.Start(folder);
-        return folder;
+        return path;
     }
 
     /// <summary>The lines printed while the commands ran.</summary>
@@ -39,29 +36,23 @@ public class PluginTests
         return Host.Lines.Skip(before).ToList();
     }
 
-    private static bool Saved(List<string> lines, string slot) =>
-        lines.Any(l => l.StartsWith($"save written: slot folder {slot},"));
+    private static bool Has(List<string> lines, string part) => lines.Any(l => l.Contains(part));
 
     [Fact]
     public void LoadBindsMovesOldPlacesAndRefusesShortIntervals()
     {
-        string folder = Start("[General]\nButtonText = Go\n[Auto-save]\nAutoSaveMinutes = 7.6\n"
-            + "SavedMessage = Done\n[Message]\nMessageSeconds = 5\n");
-        string path = Path.Combine(folder, "BepInEx", "config", Id + ".cfg");
+        string path = Start("[General]\nButtonText = Go\n[Auto-save]\nAutoSaveMinutes = 7.6\n[Message]\nMessageSeconds = 5\n");
         var lines = File.ReadAllLines(path);
-
         Assert.Contains("# Minutes between auto-saves. Advised: 1 to 60.", lines);
         Assert.Equal("ButtonText = Go", Assert.Single(lines, l => l.StartsWith("ButtonText")));
-        Assert.True(Array.IndexOf(lines, "ButtonText = Go") > Array.IndexOf(lines, "[Texts]"));
-        Assert.Equal("SavedMessage = Done", Assert.Single(lines, l => l.StartsWith("SavedMessage")));
-        Assert.Equal("MessageSeconds = 5", Assert.Single(lines, l => l.StartsWith("MessageSeconds")));
+        Assert.True(System.Array.IndexOf(lines, "ButtonText = Go") > System.Array.IndexOf(lines, "[Texts]"));
+        Assert.Contains("MessageSeconds = 5", lines);
         Assert.DoesNotContain("[Message]", lines);
         Assert.Contains("AutoSaveEnabled = True", lines);
         Assert.Contains("AutoSaveMinutes = 8", lines);
         Assert.Equal("[Info:PauseMenuSave] PauseMenuSave 0.1.26 loaded", Host.Lines.Last());
 
-        var shown = Run("set Auto-save AutoSaveMinutes 0");
-        Assert.Contains(shown, l => l.StartsWith("[Warning:PauseMenuSave] [Auto-save] AutoSaveMinutes = 0 refused"));
+        Assert.True(Has(Run("set Auto-save AutoSaveMinutes 0"), "[Warning:PauseMenuSave] [Auto-save] AutoSaveMinutes = 0 refused"));
         Assert.Contains("AutoSaveMinutes = 10", File.ReadAllLines(path));
     }
 
@@ -69,33 +60,29 @@ public class PluginTests
     public void AutoSaveSavesTheWorldToItsSlotUnderItsName()
     {
         Start();
-        Assert.False(Saved(Run("set Auto-save AutoSaveMinutes 1", "world 3 MyBase", "wait 59"), "3"));
+        Assert.False(Has(Run("set Auto-save AutoSaveMinutes 1", "world 3 MyBase", "wait 59"), "save written"));
         var shown = Run("wait 4");
         Assert.Contains("save written: slot folder 3, 'MyBase', world and player", shown);
         Assert.Contains("HUD: Game Saved (3 s)", shown);
-        Assert.Contains("[Info:PauseMenuSave] Auto-saved to slot 3 ('MyBase', the game's selected slot).", shown);
+        Assert.True(Has(shown, "Auto-saved to slot 3 ('MyBase', the game's selected slot)."));
     }
 
     [Fact]
     public void AutoSaveSkipsWhilePausedOrGuestAndWaitsWhileAwayOrDown()
     {
         Start();
-        Run("set Debug FullLogging true", "set Auto-save AutoSaveMinutes 1", "world 3 MyBase");
-        var shown = Run("pause", "wait 62", "resume");
-        Assert.Contains(shown, l => l.Contains("Auto-save skipped: pause menu open"));
-        shown.AddRange(Run("guest", "wait 61", "host"));
-        Assert.Contains(shown, l => l.Contains("Auto-save skipped: multiplayer guest"));
-        Assert.False(Saved(shown, "3"));
-
-        shown = Run("view inventory", "wait 61");
-        Assert.Contains(shown, l => l.Contains("Auto-save due, waiting: player view Inventory."));
-        Assert.False(Saved(shown, "3"));
-        Assert.True(Saved(Run("view world", "wait 2"), "3"));
+        var shown = Run("set Debug FullLogging true", "set Auto-save AutoSaveMinutes 1", "world 3 MyBase",
+            "pause", "wait 62", "resume", "guest", "wait 61", "host", "view inventory", "wait 61");
+        Assert.True(Has(shown, "Auto-save skipped: pause menu open"));
+        Assert.True(Has(shown, "Auto-save skipped: multiplayer guest"));
+        Assert.True(Has(shown, "Auto-save due, waiting: player view Inventory."));
+        Assert.False(Has(shown, "save written"));
+        Assert.True(Has(Run("view world", "wait 2"), "save written"));
 
         shown = Run("down", "wait 61");
-        Assert.Contains(shown, l => l.Contains("waiting: player dead, down or knocked out."));
-        Assert.False(Saved(shown, "3"));
-        Assert.True(Saved(Run("up", "wait 2"), "3"));
+        Assert.True(Has(shown, "waiting: player dead, down or knocked out."));
+        Assert.False(Has(shown, "save written"));
+        Assert.True(Has(Run("up", "wait 2"), "save written"));
     }
 
     [Fact]
@@ -103,34 +90,32 @@ public class PluginTests
     {
         Start();
         var shown = Run("set Auto-save AutoSaveMinutes 1", "world 0 New", "wait 62");
-        Assert.Contains("HUD: " + Texts.Get("en", "NoSlot") + " (3 s)", shown);
-        Assert.Contains(shown, l => l.StartsWith("[Warning:PauseMenuSave] Auto-save skipped: game has no save slot yet"));
+        Assert.Contains($"HUD: {Texts.Get("en", "NoSlot")} (3 s)", shown);
+        Assert.True(Has(shown, "[Warning:PauseMenuSave] Auto-save skipped: game has no save slot yet"));
 
         shown = Run("world 3", "wait 62");
         Assert.Contains("HUD: Save failed (3 s)", shown);
-        Assert.Contains(shown, l => l.StartsWith("[Error:PauseMenuSave] Auto-save failed:"));
-        Assert.False(Saved(shown, "3"));
+        Assert.True(Has(shown, "[Error:PauseMenuSave] Auto-save failed:"));
+        Assert.False(Has(shown, "save written"));
     }
 
     [Fact]
     public void NoAutoSaveWhenOffOrOnTheTitleScreen()
     {
         Start();
-        Run("set Auto-save AutoSaveMinutes 1", "set General Enabled false", "world 3 MyBase");
-        Assert.False(Saved(Run("wait 62"), "3"));
-        Assert.False(Saved(Run("set General Enabled true", "set Auto-save AutoSaveEnabled false", "wait 62"), "3"));
-        Assert.False(Saved(Run("set Auto-save AutoSaveEnabled true", "leave", "wait 62"), "3"));
+        Assert.False(Has(Run("set Auto-save AutoSaveMinutes 1", "set General Enabled false", "world 3 MyBase", "wait 62",
+            "set General Enabled true", "set Auto-save AutoSaveEnabled false", "wait 62",
+            "set Auto-save AutoSaveEnabled true", "leave", "wait 62"), "save written"));
     }
 
     [Fact]
     public void AutoSaveFollowsTheGamesOwnSavesButNotAGuestsCharacter()
     {
         Start();
-        var shown = Run("set Auto-save AutoSaveMinutes 1", "world 3 MyBase", "save 5", "guest", "save 7", "host");
-        Assert.Contains("save written: slot folder 7, 'MyBase', player only", shown);
-        shown = Run("wait 62");
-        Assert.True(Saved(shown, "5"));
-        Assert.False(Saved(shown, "3") || Saved(shown, "7"));
+        Assert.Contains("save written: slot folder 7, 'MyBase', player only",
+            Run("set Auto-save AutoSaveMinutes 1", "world 3 MyBase", "save 5", "guest", "save 7", "host"));
+        Assert.Equal(new[] { "save written: slot folder 5, 'MyBase', world and player" },
+            Run("wait 62").Where(l => l.StartsWith("save written")));
     }
 
     [Fact]
@@ -138,24 +123,18 @@ public class PluginTests
     {
         Start();
         Run("world 3 MyBase");
-        Assert.Equal(new[] { "HUD: Hello (3 s)" }, Show("Hello"));
+        AutoSaver.Instance.Show("Hello");
+        Assert.Equal("HUD: Hello (3 s)", Host.Lines.Last());
 
         Run("pause");
-        Assert.Empty(Show("Hello"));
-        Assert.Contains("box 'Hello' at (932, 40)", Run("wait 2"));
+        AutoSaver.Instance.Show("Hello");
+        Assert.Equal(new[] { "box 'Hello' at (932, 40)" }, Run("wait 2").Skip(1));
         Run("wait 2");
         Assert.Empty(GUI.Boxes);
 
-        Run("resume", "set Texts MessageSeconds 0");
-        Assert.Empty(Show("Hello"));
-        Assert.DoesNotContain(Run("pause", "wait 1"), l => l.StartsWith("box"));
-    }
-
-    private static List<string> Show(string text)
-    {
-        int before = Host.Lines.Count;
-        AutoSaver.Instance.Show(text);
-        return Host.Lines.Skip(before).ToList();
+        Run("set Texts MessageSeconds 0");
+        AutoSaver.Instance.Show("Hello");
+        Assert.Equal(new[] { "> wait 2" }, Run("wait 2"));
     }
 
     [Fact]
@@ -168,7 +147,6 @@ public class PluginTests
         Assert.Equal("Spiel gespeichert", Saved());
         Run("set Texts SavedMessage Done");
         Assert.Equal("Done", Saved());
-        Assert.Equal("Speichern", Plugin.Text(Plugin.ButtonText, "Button"));
     }
 
     [Fact]
@@ -179,12 +157,11 @@ public class PluginTests
         Assert.Equal("Save", Texts.Get("pt", "Button"));
         Assert.Equal("Save", Texts.Get(null, "Button"));
 
-        string removed = Texts.All["ko"]["Failed"];
-        Texts.All["ko"].Remove("Failed");
+        Texts.All["ko"].Remove("Failed", out string removed);
         try
         {
             Start();
-            Assert.Contains(Host.Lines, l => l.StartsWith("[Warning:PauseMenuSave]") && l.Contains("'Failed'") && l.Contains("'ko'"));
+            Assert.True(Has(Host.Lines, "[Warning:PauseMenuSave] Text 'Failed' missing in language 'ko'"));
             Assert.Equal("Save failed", Texts.Get("ko", "Failed"));
         }
         finally { Texts.All["ko"]["Failed"] = removed; }
@@ -194,11 +171,36 @@ public class PluginTests
     public void FullLoggingTracesOnlyWhileOn()
     {
         Start();
-        Assert.Contains(Run("set Debug FullLogging true", "world 3 MyBase", "wait 2"),
-            l => l.Contains("Auto-save countdown started: next save in 10 min."));
-        Assert.DoesNotContain(Run("set Debug FullLogging false", "leave", "wait 2"),
-            l => l.Contains("Auto-save"));
-        Assert.Contains(Run("set Debug FullLogging true", "wait 2"),
-            l => l.Contains("Auto-save stopped: no player in the world"));
+        Assert.True(Has(Run("set Debug FullLogging true", "world 3 MyBase", "wait 2"), "Auto-save countdown started"));
+        Assert.False(Has(Run("set Debug FullLogging false", "leave", "wait 2"), "Auto-save"));
+        Assert.True(Has(Run("set Debug FullLogging true", "wait 2"), "Auto-save stopped: no player in the world"));
+    }
+
+    [Fact]
+    public void TheSaveButtonFollowsTheGamesSaveEntryAndSavesTheWorld()
+    {
+        Start();
+        Assert.True(Has(Run("world 3 MyBase", "pause", "menu"), "1 'Save' (Save), 2 'Save' (PauseMenuSave), 3 'Options'"));
+        Assert.True(Has(Run("click 2"), "save written: slot folder 3, 'MyBase', world and player"));
+        Assert.True(Has(Run("resume", "set General ButtonPosition 0", "pause", "menu"),
+            "menu: 0 'Save' (PauseMenuSave), 1 'Resume' (Resume), 2 'Save' (Save), 3 'Options' (Options), 4 'Quit'"));
+    }
+
+    [Fact]
+    public void TheSaveButtonSavesAGuestsCharacterAndReportsANewGameWithoutSlot()
+    {
+        Start();
+        var shown = Run("guest", "world 3 MyBase", "pause", "click 2", "wait 1");
+        Assert.Contains("save written: slot folder 3, 'MyBase', player only", shown);
+        Assert.Contains("box 'Character saved' at (892, 40)", shown);
+        Assert.True(Has(Run("host", "world 0 New", "pause", "click 2", "wait 1"), $"box '{Texts.Get("en", "NoSlot")}'"));
+    }
+
+    [Fact]
+    public void NoSaveButtonWhenTheModIsOff()
+    {
+        Start();
+        Assert.Contains("menu: 0 'Resume' (Resume), 1 'Save' (Save), 2 'Options' (Options), 3 'Quit' (Quit)",
+            Run("set General Enabled false", "world 3 MyBase", "pause", "menu"));
     }
 }

@@ -130,7 +130,7 @@ namespace PauseMenuSave
         /// saved it to, else to the game's selected slot, under the name the
         /// game's save menu gives the current game.
         /// </summary>
-        private void Save()
+        internal void Save()
         {
             try
             {
