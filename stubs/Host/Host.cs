@@ -25,7 +25,7 @@ public static class Host
     private const float FrameSeconds = 0.1f;
 
     /// <summary>Every line printed since the start, log lines included.</summary>
-    public static readonly List<string> Lines = new List<string>();
+    public static readonly List<string> Lines = new();
 
     private static Plugin _plugin;
     private static string _boxes = "";
@@ -53,12 +53,12 @@ public static class Host
         Paths.ConfigPath = Path.Combine(gameFolder, "BepInEx", "config");
         SaveGameManager.SavesFolder = Path.Combine(gameFolder, "Saves");
         LocalizationSettings.StringDatabase.Strings[("en", "ScreenPrompts", "GAME_SAVED")] = "Game Saved";
-        LocalizationSettings.StringDatabase.Strings[("fr", "ScreenPrompts", "GAME_SAVED")] = "Partie sauvegardée";
         SetLanguage("en");
-        HudGui._instance = new HudGui();
-        PauseMenu._instance = new PauseMenu();
+        HudGui._instance = new();
+        PauseMenu._instance = new();
         PauseMenu.IsActive = false;
         BoltNetwork.isClient = false;
+        SaveGameManager.Upscaler = Upscaler.None;
         Leave();
         _plugin = new Plugin();
         _plugin.Load();
@@ -81,9 +81,9 @@ public static class Host
                     GameSetupManager.SelectedSaveId = uint.Parse(w[1]);
                     PauseMenu._instance._saveMenu.CurrentGameSaveName =
                         w.Length > 2 ? string.Join(' ', w[2..]) : null;
-                    LocalPlayer.Inventory = new PlayerInventory();
-                    LocalPlayer.Vitals = new Vitals();
-                    LocalPlayer.Stats = new PlayerStats();
+                    LocalPlayer.Inventory = new();
+                    LocalPlayer.Vitals = new();
+                    LocalPlayer.Stats = new();
                     LocalPlayer.CurrentView = PlayerViews.World;
                     break;
                 case "leave": Leave(); break;
@@ -105,6 +105,7 @@ public static class Host
                 case "click": Shown()[int.Parse(w[1])].GetComponent<Button>().onClick.Invoke(); break;
                 case "wait": Wait(float.Parse(w[1])); break;
                 case "lang": SetLanguage(w[1]); break;
+                case "upscaler": SaveGameManager.Upscaler = Enum.Parse<Upscaler>(w[1], true); break;
                 case "set":
                     _plugin.Config[new ConfigDefinition(w[1], w[2])].SetSerializedValue(w[3]);
                     break;

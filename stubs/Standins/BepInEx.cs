@@ -11,7 +11,6 @@ using BepInEx.Logging;
 
 namespace BepInEx
 {
-    [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin(string guid, string name, string version) : Attribute
     {
         public string GUID => guid;
@@ -21,7 +20,7 @@ namespace BepInEx
     public static class Paths
     {
         /// <summary>The config folder, set by the host.</summary>
-        public static string ConfigPath { get; set; } = "BepInEx/config";
+        public static string ConfigPath { get; set; }
     }
 }
 
@@ -116,11 +115,9 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly string _path;
-        private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries =
-            new Dictionary<ConfigDefinition, ConfigEntryBase>();
+        private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new();
         /// <summary>The file's values at places that nothing bound.</summary>
-        private readonly Dictionary<ConfigDefinition, string> _unbound =
-            new Dictionary<ConfigDefinition, string>();
+        private readonly Dictionary<ConfigDefinition, string> _unbound = new();
 
         public bool SaveOnConfigSet { get; set; } = true;
 

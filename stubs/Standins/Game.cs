@@ -70,7 +70,7 @@ namespace Sons.Gui
         public static bool IsActive;
         public static PauseMenu _instance;
 
-        public SaveMenu _saveMenu = new SaveMenu();
+        public SaveMenu _saveMenu = new();
         /// <summary>The bar, whose children are its entries from the left.</summary>
         public Transform _bar = new GameObject("Bar").transform;
         /// <summary>The bar's entry that opens the save menu.</summary>
@@ -103,27 +103,40 @@ namespace Sons.Gui
 
 namespace Sons.Save
 {
-    public enum SaveGameType { SinglePlayer, Multiplayer, MultiplayerClient }
+    public enum SaveGameType { SinglePlayer, MultiplayerClient }
+
+    public enum Upscaler { None, Dlss, Fsr3, Dynamic }
 
     public static class SaveGameManager
     {
         /// <summary>The folder of the numbered slot folders, set by the host.</summary>
         public static string SavesFolder;
+        /// <summary>The game's upscaler setting, and the share of the screen it renders.</summary>
+        public static Upscaler Upscaler;
+        public static float RenderScale = 0.5f;
+
+        /// <summary>Whether the save picture is drawn at full size without the upscaler.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool ThumbnailWithoutUpscaler() => Upscaler is Upscaler.None or Upscaler.Fsr3;
 
         public static void SaveToSlot(int slot, string name) =>
             Save(Path.Combine(SavesFolder, slot.ToString()), name, BoltNetwork.isClient);
 
         /// <summary>
-        /// Writes the save's file into dir, only the player's on a guest, then
-        /// shows the game's own "Game Saved".
+        /// Writes the save's file into dir, only the player's on a guest, and
+        /// its picture, a placeholder that records its size, then shows the
+        /// game's own "Game Saved".
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Save(string dir, string name, bool savePlayerOnly)
         {
             string what = savePlayerOnly ? "player only" : "world and player";
+            float scale = ThumbnailWithoutUpscaler() ? 1f : RenderScale;
+            string picture = $"{Screen.width * scale}x{Screen.height * scale}";
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "Save.txt"), $"{name}\n{what}\n");
-            Game.Show($"save written: slot folder {Path.GetFileName(dir)}, '{name}', {what}");
+            File.WriteAllText(Path.Combine(dir, "Thumbnail.txt"), picture);
+            Game.Show($"save written: slot folder {Path.GetFileName(dir)}, '{name}', {what}, picture {picture}");
             HudGui._instance?.DisplayGeneralMessage(
                 LocalizationSettings.StringDatabase.GetLocalizedString("ScreenPrompts", "GAME_SAVED"), 3f);
         }

@@ -7,7 +7,7 @@ namespace Il2CppInterop.Runtime.Injection
 {
     public static class ClassInjector
     {
-        internal static readonly HashSet<Type> Registered = new HashSet<Type>();
+        internal static readonly HashSet<Type> Registered = new();
 
         public static void RegisterTypeInIl2Cpp<T>() where T : class => Registered.Add(typeof(T));
     }

@@ -11,7 +11,7 @@ using UnityEngine.Localization.Tables;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public class Object
     {
@@ -44,7 +44,7 @@ namespace UnityEngine
 
     public class GameObject : Object
     {
-        internal readonly List<Component> Components = new List<Component>();
+        internal readonly List<Component> Components = new();
 
         public Transform transform { get; }
         public bool activeSelf { get; private set; } = true;
@@ -91,7 +91,7 @@ namespace UnityEngine
     /// <summary>The object's place among its parent's children.</summary>
     public class Transform : Component
     {
-        private readonly List<Transform> _children = new List<Transform>();
+        private readonly List<Transform> _children = new();
 
         public Transform parent { get; private set; }
         public int childCount => _children.Count;
@@ -126,7 +126,7 @@ namespace UnityEngine
     /// <summary>The frame loop, driven by the host.</summary>
     public static class Engine
     {
-        internal static readonly List<GameObject> Objects = new List<GameObject>();
+        internal static readonly List<GameObject> Objects = new();
 
         /// <summary>
         /// One frame: the time moves on, then the private Update and OnGUI of
@@ -155,6 +155,7 @@ namespace UnityEngine
     public static class Screen
     {
         public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
     }
 
     public record struct Vector2(float x, float y);
@@ -175,16 +176,15 @@ namespace UnityEngine
 
     public class GUISkin
     {
-        public GUIStyle box = new GUIStyle();
+        public GUIStyle box = new();
     }
 
     public static class GUI
     {
         /// <summary>The boxes drawn in the last frame, text and place.</summary>
-        public static readonly List<(string Text, Rect Place)> Boxes =
-            new List<(string Text, Rect Place)>();
+        public static readonly List<(string Text, Rect Place)> Boxes = new();
 
-        public static GUISkin skin { get; } = new GUISkin();
+        public static GUISkin skin { get; } = new();
 
         public static void Box(Rect position, GUIContent content) =>
             Boxes.Add((content.text, position));
@@ -197,7 +197,7 @@ namespace UnityEngine.Events
 
     public class UnityEvent
     {
-        private readonly List<UnityAction> _listeners = new List<UnityAction>();
+        private readonly List<UnityAction> _listeners = new();
 
         public void AddListener(UnityAction call) => _listeners.Add(call);
 
@@ -211,13 +211,13 @@ namespace UnityEngine.UI
     {
         public class ButtonClickedEvent : Events.UnityEvent;
 
-        public ButtonClickedEvent onClick { get; private set; } = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick { get; private set; } = new();
 
         /// <summary>As Unity, the listeners added while the game runs are not copied.</summary>
         internal override Component CopyTo(GameObject owner)
         {
             var copy = (Button)base.CopyTo(owner);
-            copy.onClick = new ButtonClickedEvent();
+            copy.onClick = new();
             return copy;
         }
     }
@@ -243,20 +243,14 @@ namespace UnityEngine.Localization
 
 namespace UnityEngine.Localization.Tables
 {
-    public struct TableReference
+    public record struct TableReference(string TableCollectionName)
     {
-        public string TableCollectionName;
-
-        public static implicit operator TableReference(string name) =>
-            new TableReference { TableCollectionName = name };
+        public static implicit operator TableReference(string name) => new(name);
     }
 
-    public struct TableEntryReference
+    public record struct TableEntryReference(string Key)
     {
-        public string Key;
-
-        public static implicit operator TableEntryReference(string key) =>
-            new TableEntryReference { Key = key };
+        public static implicit operator TableEntryReference(string key) => new(key);
     }
 }
 
@@ -265,14 +259,13 @@ namespace UnityEngine.Localization.Settings
     public static class LocalizationSettings
     {
         public static Locale SelectedLocale { get; set; }
-        public static LocalizedStringDatabase StringDatabase { get; } = new LocalizedStringDatabase();
+        public static LocalizedStringDatabase StringDatabase { get; } = new();
     }
 
     public class LocalizedStringDatabase
     {
         /// <summary>The game's strings, by locale code, table and key.</summary>
-        public readonly Dictionary<(string, string, string), string> Strings =
-            new Dictionary<(string, string, string), string>();
+        public readonly Dictionary<(string, string, string), string> Strings = new();
 
         /// <summary>The game's string for the selected locale, empty where it has none.</summary>
         public string GetLocalizedString(TableReference table, TableEntryReference entry) =>

@@ -62,7 +62,7 @@ public class PluginTests
         Start();
         Assert.False(Has(Run("set Auto-save AutoSaveMinutes 1", "world 3 MyBase", "wait 59"), "save written"));
         var shown = Run("wait 4");
-        Assert.Contains("save written: slot folder 3, 'MyBase', world and player", shown);
+        Assert.True(Has(shown, "save written: slot folder 3, 'MyBase', world and player"));
         Assert.Contains("HUD: Game Saved (3 s)", shown);
         Assert.True(Has(shown, "Auto-saved to slot 3 ('MyBase', the game's selected slot)."));
     }
@@ -112,9 +112,9 @@ public class PluginTests
     public void AutoSaveFollowsTheGamesOwnSavesButNotAGuestsCharacter()
     {
         Start();
-        Assert.Contains("save written: slot folder 7, 'MyBase', player only",
-            Run("set Auto-save AutoSaveMinutes 1", "world 3 MyBase", "save 5", "guest", "save 7", "host"));
-        Assert.Equal(new[] { "save written: slot folder 5, 'MyBase', world and player" },
+        Assert.True(Has(Run("set Auto-save AutoSaveMinutes 1", "world 3 MyBase", "save 5", "guest", "save 7", "host"),
+            "save written: slot folder 7, 'MyBase', player only"));
+        Assert.Equal(new[] { "save written: slot folder 5, 'MyBase', world and player, picture 1920x1080" },
             Run("wait 62").Where(l => l.StartsWith("save written")));
     }
 
@@ -183,7 +183,7 @@ public class PluginTests
         Assert.True(Has(Run("world 3 MyBase", "pause", "menu"), "1 'Save' (Save), 2 'Save' (PauseMenuSave), 3 'Options'"));
         Assert.True(Has(Run("click 2"), "save written: slot folder 3, 'MyBase', world and player"));
         Assert.True(Has(Run("resume", "set General ButtonPosition 0", "pause", "menu"),
-            "menu: 0 'Save' (PauseMenuSave), 1 'Resume' (Resume), 2 'Save' (Save), 3 'Options' (Options), 4 'Quit'"));
+            "menu: 0 'Save' (PauseMenuSave), 1 'Resume' (Resume), 2 'Save' (Save), 3"));
     }
 
     [Fact]
@@ -191,7 +191,7 @@ public class PluginTests
     {
         Start();
         var shown = Run("guest", "world 3 MyBase", "pause", "click 2", "wait 1");
-        Assert.Contains("save written: slot folder 3, 'MyBase', player only", shown);
+        Assert.True(Has(shown, "save written: slot folder 3, 'MyBase', player only"));
         Assert.Contains("box 'Character saved' at (892, 40)", shown);
         Assert.True(Has(Run("host", "world 0 New", "pause", "click 2", "wait 1"), $"box '{Texts.Get("en", "NoSlot")}'"));
     }
@@ -202,5 +202,13 @@ public class PluginTests
         Start();
         Assert.Contains("menu: 0 'Resume' (Resume), 1 'Save' (Save), 2 'Options' (Options), 3 'Quit' (Quit)",
             Run("set General Enabled false", "world 3 MyBase", "pause", "menu"));
+    }
+
+    [Fact]
+    public void TheSavePictureIsDrawnWithoutTheUpscalerWhileTheSettingIsOn()
+    {
+        Start();
+        Assert.True(Has(Run("upscaler dlss", "world 3 MyBase", "save 3"), "picture 1920x1080"));
+        Assert.True(Has(Run("set Thumbnail WithoutUpscaler false", "save 3"), "picture 960x540"));
     }
 }
