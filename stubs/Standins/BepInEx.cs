@@ -42,11 +42,6 @@ namespace BepInEx.Unity.IL2CPP
     }
 }
 
-namespace BepInEx.Core.Logging.Interpolation
-{
-    public struct BepInExLogInterpolatedStringHandler;
-}
-
 namespace BepInEx.Logging
 {
     public enum LogLevel { Error, Warning, Info }

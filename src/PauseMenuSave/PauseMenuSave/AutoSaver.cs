@@ -1,9 +1,7 @@
 using System;
 using System.IO;
 using BelneTro.SotfCommon;
-using BepInEx.Core.Logging.Interpolation;
 using HarmonyLib;
-using PauseMenuSave.Logic;
 using Sons.Gameplay.GameSetup;
 using Sons.Gui;
 using Sons.Multiplayer;

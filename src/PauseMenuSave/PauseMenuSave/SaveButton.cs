@@ -4,7 +4,6 @@ using Sons.Gameplay.GameSetup;
 using Sons.Gui;
 using Sons.Save;
 using TMPro;
-using UnityEngine;
 using UnityEngine.UI;
 using static BelneTro.SotfCommon.ModLog;
 
