@@ -78,7 +78,7 @@ namespace PauseMenuSave
                 "less than a minute would save over your game every second;"
                 + " AutoSaveEnabled turns auto-save off");
             // The old interval, rounded to whole minutes, is carried over.
-            int minutes = Math.Max(1, (int)System.Math.Round((double)old));
+            int minutes = Math.Max(1, (int)Math.Round(old));
             if (old > 0f && minutes != AutoSaveMinutes.Value)
             {
                 Logger.LogInfo($"Old auto-save interval {old} min kept as"

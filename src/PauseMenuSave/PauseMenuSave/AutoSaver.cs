@@ -116,7 +116,7 @@ namespace PauseMenuSave
             try
             {
                 string guid = CoopLobbyManager.ActiveGuid();
-                var type = Sons.Gameplay.GameSetup.GameSetupManager.GetSaveGameType();
+                var type = GameSetupManager.GetSaveGameType();
                 return $"game's lookup for world '{guid}': slot"
                     + $" {CoopSaveUtils.GetSaveIdForGuid(type, guid)}";
             }
